@@ -55,6 +55,7 @@ internal sealed class Worker
     private Native.DeviceStateCallback stateCb;
     private string lastRawReceipt = "";
     private Dictionary<string, object> lastReceipt;
+    private string saleBasketId = "";
     private string deviceId = "";
     private volatile bool deviceConnected = false;
 
@@ -327,6 +328,7 @@ internal sealed class Worker
 
         lastReceipt = null;
         lastRawReceipt = "";
+        saleBasketId = basketId;
         while (receiptEvent.WaitOne(0)) { }
 
         string json = js.Serialize(basket);
@@ -443,7 +445,8 @@ internal sealed class Worker
             {
                 Dictionary<string,object> d = null;
                 try { d = js.Deserialize<Dictionary<string,object>>(value ?? "{}"); } catch { }
-                if (d != null)
+                string resultBasketId = d != null ? S(Get(d, "basketID")) : "";
+                if (d != null && (resultBasketId.Length == 0 || resultBasketId == saleBasketId))
                 {
                     lastReceipt = d;
                     lastRawReceipt = value ?? "";

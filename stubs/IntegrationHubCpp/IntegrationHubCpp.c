@@ -6,13 +6,16 @@
  * Settings, read at createCommunication:
  *   BEKO_STUB_DEVICE_ID      id of the attached device (BEKO-STUB-1 when unset; empty: none attached)
  *   BEKO_STUB_RECEIPT_LIMIT  receipt limit in kurus that getFiscalInfo reports (none when unset)
+ *   BEKO_STUB_RESULT_DELAY_MS  how long a basket's fiscal result takes to come, from another thread (at once when unset)
  *
  * Strings are BSTRs as Mono lays them out off Windows: UTF-16 text preceded by its length in bytes.
  */
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 
 typedef void (*SerialInCallback)(int type, uint16_t *value);
 typedef void (*DeviceStateCallback)(int connected, uint16_t *id);
@@ -23,6 +26,7 @@ typedef struct
     DeviceStateCallback state;
     char *deviceId;
     long receiptLimit;
+    long resultDelay;
     int connected;
     int zNo;
     int receiptNo;
@@ -97,9 +101,11 @@ void *createCommunication(const uint16_t *companyName)
     Communication *c = calloc(1, sizeof *c);
     const char *id = getenv("BEKO_STUB_DEVICE_ID");
     const char *limit = getenv("BEKO_STUB_RECEIPT_LIMIT");
+    const char *delay = getenv("BEKO_STUB_RESULT_DELAY_MS");
     (void)companyName;
     c->deviceId = strdup(id ? id : "BEKO-STUB-1");
     c->receiptLimit = limit ? atol(limit) : 0;
+    c->resultDelay = delay ? atol(delay) : 0;
     c->zNo = 1;
     return c;
 }
@@ -135,13 +141,32 @@ uint16_t *getFiscalInfo(Communication *c)
     return bstr(info);
 }
 
+/* A basket's fiscal result, on its way to the serial callback. */
+typedef struct
+{
+    SerialInCallback serial;
+    long delay;
+    uint16_t *value;
+} PendingResult;
+
+static void *sendResult(void *arg)
+{
+    PendingResult *pending = arg;
+    usleep(pending->delay * 1000);
+    pending->serial(3, pending->value);
+    freeBstr(pending->value);
+    free(pending);
+    return NULL;
+}
+
 /* Prints the receipt when the payments cover the items less the discount, and reports the result as serial type 3. */
 int sendBasket(Communication *c, const uint16_t *json)
 {
-    char result[192];
+    char result[320];
     char *text;
     long long due, paid;
-    const char *adjust;
+    const char *adjust, *basketId;
+    int basketIdLength;
     if (!c->connected) return 0;
 
     text = narrow(json);
@@ -150,17 +175,25 @@ int sendBasket(Communication *c, const uint16_t *json)
     if (adjust) adjust = field(adjust, strchr(adjust, '}'), "value");
     if (adjust) due -= strtoll(adjust, NULL, 10);
     paid = sum(text, "paymentItems", "amount", NULL);
+    basketId = field(text, text + strlen(text), "basketID");
+    basketIdLength = basketId ? (int)strcspn(++basketId, "\"\\") : 0;
+    if (basketIdLength > 64) basketIdLength = 64;
+    snprintf(result, sizeof result, "{\"basketID\":\"%.*s\",", basketIdLength, basketId ? basketId : "");
     free(text);
 
     if (paid >= due)
-        snprintf(result, sizeof result, "{\"status\":0,\"receiptNo\":%d,\"zNo\":%d,\"message\":\"Fi\\u015f kesildi.\"}", ++c->receiptNo, c->zNo);
+        snprintf(result + strlen(result), sizeof result - strlen(result), "\"status\":0,\"receiptNo\":%d,\"zNo\":%d,\"message\":\"Fi\\u015f kesildi.\"}", ++c->receiptNo, c->zNo);
     else
-        snprintf(result, sizeof result, "{\"status\":1,\"receiptNo\":0,\"zNo\":%d,\"message\":\"\\u00d6deme eksik: %lld kuru\\u015f.\"}", c->zNo, due - paid);
+        snprintf(result + strlen(result), sizeof result - strlen(result), "\"status\":1,\"receiptNo\":0,\"zNo\":%d,\"message\":\"\\u00d6deme eksik: %lld kuru\\u015f.\"}", c->zNo, due - paid);
     if (c->serial)
     {
-        uint16_t *value = bstr(result);
-        c->serial(3, value);
-        freeBstr(value);
+        pthread_t thread;
+        PendingResult *pending = malloc(sizeof *pending);
+        pending->serial = c->serial;
+        pending->delay = c->resultDelay;
+        pending->value = bstr(result);
+        if (pending->delay > 0 && pthread_create(&thread, NULL, sendResult, pending) == 0) pthread_detach(thread);
+        else sendResult(pending);
     }
     return 1;
 }

@@ -16,7 +16,7 @@ sealed class WorkerProcess : IDisposable
     /// <summary>The lines written at start, up to and including <c>ready</c> or <c>fatal</c>.</summary>
     public readonly List<JsonElement> StartLines = new();
 
-    public WorkerProcess(string? deviceId = null, string? receiptLimit = null)
+    public WorkerProcess(string? deviceId = null, string? receiptLimit = null, string? resultDelayMs = null)
     {
         var start = new ProcessStartInfo("mono", $"\"{Exe}\"")
         {
@@ -27,6 +27,7 @@ sealed class WorkerProcess : IDisposable
         start.Environment["LANG"] = "C.UTF-8";
         if (deviceId != null) start.Environment["BEKO_STUB_DEVICE_ID"] = deviceId;
         if (receiptLimit != null) start.Environment["BEKO_STUB_RECEIPT_LIMIT"] = receiptLimit;
+        if (resultDelayMs != null) start.Environment["BEKO_STUB_RESULT_DELAY_MS"] = resultDelayMs;
         process = Process.Start(start)!;
         do StartLines.Add(Read()); while (StartLines[^1].GetProperty("event").GetString() == "device_state");
     }

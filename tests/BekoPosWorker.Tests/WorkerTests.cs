@@ -66,6 +66,19 @@ public class WorkerTests
     }
 
     [Fact]
+    public void SaleTakesNoLateResultOfAnEarlierSaleThatTimedOut()
+    {
+        using var worker = new WorkerProcess(resultDelayMs: "12000");
+        const string item = """{"name":"Kebap","price":150}""";
+        Assert.Equal("BEKO_RESULT_UNKNOWN", Code(worker.Ask(SaleOf(item, 150, ""","basketID":"early","timeout":10000"""))[^1]));
+
+        var next = worker.Ask(SaleOf(item, 150, ""","basketID":"next","timeout":30000"""))[^1];
+        Assert.True(Ok(next), next.ToString());
+        Assert.Equal(2, Result(next).GetProperty("receipt_no").GetInt32());
+        Assert.Contains("\"basketID\":\"next\"", Result(next).GetProperty("raw").GetString());
+    }
+
+    [Fact]
     public void PaymentIsSentWithItsTypeAndAmountInKurus()
     {
         using var worker = new WorkerProcess();
