@@ -445,7 +445,7 @@ internal sealed class Worker
             {
                 Dictionary<string,object> d = null;
                 try { d = js.Deserialize<Dictionary<string,object>>(value ?? "{}"); } catch { }
-                string resultBasketId = d != null ? S(Get(d, "basketID")) : "";
+                string resultBasketId = S(Get(d, "basketID"));
                 if (d != null && (resultBasketId.Length == 0 || resultBasketId == saleBasketId))
                 {
                     lastReceipt = d;
