@@ -204,8 +204,8 @@ internal sealed class Worker
 
         string fiscal = SafeFiscal();
         int receiptLimit = ParseReceiptLimit(fiscal);
-        int total2 = Money(total);
-        if (receiptLimit > 0 && total2 > receiptLimit && !B(Get(p, "createInvoice")))
+        int totalKurus = Money(total);
+        if (receiptLimit > 0 && totalKurus > receiptLimit && !B(Get(p, "createInvoice")))
         {
             Fail(id, "BEKO_RECEIPT_LIMIT", "Fiş limiti aşıldı. Faturalı satışa geçiniz.");
             return;
@@ -304,7 +304,7 @@ internal sealed class Worker
         {
             bePayments.Add(new Dictionary<string, object>{
                 {"description", "Nakit"},
-                {"amount", total2},
+                {"amount", totalKurus},
                 {"type", 1},
                 {"operatorId", 1}
             });
