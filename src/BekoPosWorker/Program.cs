@@ -288,8 +288,7 @@ internal sealed class Worker
             {
                 Dictionary<string, object> pm = AsDict(raw);
                 if (pm == null) continue;
-                string tip = S(Get(pm, "type")).ToUpperInvariant();
-                int ptype = MapPaymentType(tip);
+                int ptype = MapPaymentType(S(Get(pm, "type")).ToUpperInvariant());
                 decimal amount = D(Get(pm, "amount"));
                 if (amount <= 0m) continue;
                 bePayments.Add(new Dictionary<string, object>{
@@ -331,8 +330,7 @@ internal sealed class Worker
         saleBasketId = basketId;
         while (receiptEvent.WaitOne(0)) { }
 
-        string json = js.Serialize(basket);
-        int sendResult = Native.sendBasket(comm, json);
+        int sendResult = Native.sendBasket(comm, js.Serialize(basket));
         if (sendResult != 1)
         {
             Fail(id, "BEKO_SEND_FAILED", "Sepet Beko cihazına gönderilemedi; işlem tekrar gönderilmedi.");
@@ -524,7 +522,7 @@ internal sealed class Worker
         if (a != null) return a;
         object[] arr = o as object[];
         if (arr != null) return new ArrayList(arr);
-        System.Collections.IEnumerable en = o as System.Collections.IEnumerable;
+        IEnumerable en = o as IEnumerable;
         if (en != null)
         {
             ArrayList x = new ArrayList();
